@@ -33,6 +33,9 @@ namespace SafeHarborHost
         }
 
         public string GameRoot { get; }
+
+        /// <summary>The plugin's assembly as this game loaded it.</summary>
+        public Assembly Plugin { get; private set; }
         public string PluginDir { get; }
         public string ConfigDir => Path.Combine(GameRoot, "BepInEx", "config");
 
@@ -60,8 +63,8 @@ namespace SafeHarborHost
 
             var manager = new GameObject("BepInEx_Manager");
             string dll = Path.Combine(PluginDir, "SafeHarbor.dll");
-            Assembly plugin = new AssemblyLoadContext("SafeHarbor" + ++s_loads).LoadFromAssemblyPath(dll);
-            foreach (Type type in plugin.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null))
+            Plugin = new AssemblyLoadContext("SafeHarbor" + ++s_loads).LoadFromAssemblyPath(dll);
+            foreach (Type type in Plugin.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null))
             {
                 Chainloader.LoadPlugin(manager, type, dll);
             }
@@ -154,7 +157,7 @@ namespace SafeHarborHost
                         break;
                 }
             }
-            catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException || e is ArgumentException)
+            catch (Exception e)
             {
                 Console.WriteLine("Bad command '" + line + "': " + e.Message);
             }
@@ -203,6 +206,8 @@ namespace SafeHarborHost
             ((Interactable)target).Interact(m_player, false, false);
         }
 
+        private static Color LampColour(object lamp, string name) => (Color)lamp.GetType().GetField(name).GetValue(null);
+
         private static string F(float v) => v.ToString("0.00", CultureInfo.InvariantCulture);
         private static string V(Vector3 v) => "(" + F(v.x) + ", " + F(v.y) + ", " + F(v.z) + ")";
 
@@ -245,7 +250,7 @@ namespace SafeHarborHost
                 foreach (dynamic lamp in t.GetComponentsInChildren<Component>(true).Where(c => c.GetType().Name == "BerthLamp"))
                 {
                     Light light = ((Component)lamp).GetComponentInChildren<Light>(true);
-                    string colour = light == null ? "unlit" : light.color.g > light.color.r ? "green (open)" : light.color.r > light.color.g ? "red (taken)" : "white";
+                    string colour = light == null ? "unlit" : light.color == LampColour(lamp, "OpenColor") ? "green" : light.color == LampColour(lamp, "ClosedColor") ? "red" : light.color.ToString();
                     sb.AppendLine("  lamp berth " + lamp.Berth + " at " + V(((Component)lamp).transform.position) + " base " + V(lamp.BaseLocalPosition) + " " + colour);
                 }
             }

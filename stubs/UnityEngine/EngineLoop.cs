@@ -30,6 +30,8 @@ namespace UnityEngine
             Each(live, "LateUpdate");
 
             var events = Input.s_held.Select(k => new Event { type = EventType.KeyDown, keyCode = k }).ToList();
+            // A queued click or slider value comes as a mouse event of its own, before the repaint.
+            if (GUI.Pending) events.Add(new Event { type = EventType.MouseUp });
             events.Add(new Event { type = EventType.Repaint });
             foreach (Event e in events)
             {

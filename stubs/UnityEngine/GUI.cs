@@ -93,6 +93,8 @@ namespace UnityEngine
             LastAnswered = false;
         }
 
+        internal static bool Pending => s_click != null || s_slider >= 0;
+
         internal static void BeginPass()
         {
             s_pass = new List<string>();
