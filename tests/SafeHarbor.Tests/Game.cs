@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using SafeHarborHost;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -16,7 +19,7 @@ namespace SafeHarbor.Tests
         private readonly TextWriter m_console = Console.Out;
         private readonly StringWriter m_output = new StringWriter();
 
-        public Game(string cfg = "[Blueprint]\nWebTuner = false\n", bool withModel = false, Action<GameHost> prepare = null)
+        public Game(string cfg = NoWeb, bool withModel = false, Action<GameHost> prepare = null)
         {
             Root = Path.Combine(Path.GetTempPath(), "safeharbor-" + Guid.NewGuid().ToString("N"));
             Host = new GameHost(Root);
@@ -41,6 +44,22 @@ namespace SafeHarbor.Tests
             foreach (string command in commands) Host.Execute(command);
             return m_output.ToString().Substring(from);
         }
+
+        public const string NoWeb = "[Blueprint]\nWebTuner = false\n";
+
+        public string State() => Run("state");
+
+        /// <summary>A type of the plugin as this game loaded it.</summary>
+        public Type PluginType(string name) => Host.Plugin.GetType("SafeHarbor." + name, true);
+
+        public Component Plugin => Resources.FindObjectsOfTypeAll<Component>().First(c => c.GetType().Name == "SafeHarborPlugin");
+
+        /// <summary>Calls a method of the plugin's own, public or not, on target (null for static).</summary>
+        public object Call(string type, string method, object target, params object[] args) =>
+            PluginType(type).GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).Invoke(target, args);
+
+        public object Field(string type, string field, object target) =>
+            PluginType(type).GetField(field, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).GetValue(target);
 
         public void Dispose()
         {
