@@ -208,7 +208,7 @@ namespace SafeHarborHost
 
         private static Color LampColour(object lamp, string name) => (Color)lamp.GetType().GetField(name).GetValue(null);
 
-        private static string F(float v) => v.ToString("0.00", CultureInfo.InvariantCulture);
+        private static string F(float v) => v.ToString("0.00", CultureInfo.InvariantCulture).Replace("-0.00", "0.00");
         private static string V(Vector3 v) => "(" + F(v.x) + ", " + F(v.y) + ", " + F(v.z) + ")";
 
         public string State()
