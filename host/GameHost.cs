@@ -7,6 +7,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 using System.Runtime.Loader;
 using System.Text;
 using BepInEx;
@@ -63,7 +65,9 @@ namespace SafeHarborHost
 
             var manager = new GameObject("BepInEx_Manager");
             string dll = Path.Combine(PluginDir, "SafeHarbor.dll");
-            Plugin = new AssemblyLoadContext("SafeHarbor" + ++s_loads).LoadFromAssemblyPath(dll);
+            byte[] image = File.ReadAllBytes(dll);
+            if (++s_loads > 1) RenewModuleId(image);
+            Plugin = new AssemblyLoadContext("SafeHarbor" + s_loads).LoadFromStream(new MemoryStream(image));
             foreach (Type type in Plugin.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null))
             {
                 Chainloader.LoadPlugin(manager, type, dll);
@@ -72,6 +76,23 @@ namespace SafeHarborHost
             m_player = World.Load();
             Jotunn.Main.RaiseWorldLoaded();
             EngineLoop.RunFrame(FrameTime, null);
+        }
+
+        // Harmony finds a patch method again by its module's id, so a second game in one process
+        // loads the plugin under a new id; else an earlier load's copy of a patch could be taken.
+        private static void RenewModuleId(byte[] image)
+        {
+            Guid mvid;
+            using (var pe = new PEReader(new MemoryStream(image)))
+            {
+                MetadataReader metadata = pe.GetMetadataReader();
+                mvid = metadata.GetGuid(metadata.GetModuleDefinition().Mvid);
+            }
+            byte[] old = mvid.ToByteArray(), renewed = Guid.NewGuid().ToByteArray();
+            for (int at = image.AsSpan().IndexOf(old); at >= 0; at = image.AsSpan().IndexOf(old))
+            {
+                renewed.CopyTo(image, at);
+            }
         }
 
         /// <summary>Ends the game: every object goes (the plugin's OnDestroy with it) and its patches.</summary>

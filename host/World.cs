@@ -43,7 +43,7 @@ namespace SafeHarborHost
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
 
             all.Add(Lantern(prefabs, wood, glass));
-            all.Add(Ship(prefabs, "VikingShip", new Vector3(4f, 3f, 20f), new[] { ("Longship storage", 6, 3), ("Small chest", 2, 2) }, wood));
+            all.Add(Ship(prefabs, "VikingShip", new Vector3(4f, 3f, 20f), new[] { ("Small chest", 2, 2), ("Longship storage", 6, 3) }, wood));
             all.Add(Ship(prefabs, "Karve", new Vector3(3f, 2f, 10f), new[] { ("Karve storage", 2, 2) }, wood));
             GameObject playerPrefab = Child(prefabs, "Player");
             playerPrefab.AddComponent<Player>();

@@ -19,7 +19,7 @@ namespace SafeHarbor.Tests
 
                 string ghost = game.Run("ghost SafeHarborDock 10 20 10", "state");
                 Assert.Contains("kind model zdo none", ghost);
-                Assert.True(ghost.Contains("ghost at (10.00, 31.11, 10.00)"), ghost);
+                Assert.Contains("ghost at (10.00, 31.11, 10.00)", ghost);
                 Assert.Contains("ghost at (10.00, 36.11, 10.00)", game.Run("ghost SafeHarborDock 10 35 10", "state"));
                 game.Run("ghost");
 
