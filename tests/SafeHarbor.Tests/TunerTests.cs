@@ -1,0 +1,121 @@
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using MelvoVia.Web;
+using UnityEngine;
+using Xunit;
+
+namespace SafeHarbor.Tests
+{
+    public class TunerTests
+    {
+        [Fact]
+        public void InGameTunerMovesLampsRepaintsDecksAndSaves()
+        {
+            using (var game = new Game())
+            {
+                string screen = game.Run("build SafeHarborDock 0 30 0", "key LeftAlt+L", "screen");
+                Assert.Contains("== Safe Harbor Tuner ==", screen);
+                Assert.Contains("Lamp X  0.00\n  [slider 0] 0.00", screen.Replace("\r", ""));
+                Assert.Contains("[button] (use base piece material)\n  [button] darkwood\n  [button] Default-Material\n  [button] iron_metal\n"
+                    + "  [button] lantern_glass\n  [button] stone\n  [button] wood\n  [button] Save defaults\n  [button] Close", screen.Replace("\r", ""));
+
+                Assert.Contains("lamp berth 0 at (2.50, 30.50, -8.00) base (0.00, 0.00, -8.00)", game.Run("slide 0 2.5", "state"));
+                Assert.Contains("deck 9.00 x 18.00 material darkwood", game.Run("click darkwood", "state"));
+                Assert.Contains("[Message] Safe Harbor settings saved.", game.Run("click Save defaults"));
+                string cfg = File.ReadAllText(game.CfgPath);
+                Assert.Contains("LampOffsetX = 2.5", cfg);
+                Assert.Contains("DeckMaterial = darkwood", cfg);
+                Assert.DoesNotContain("Safe Harbor Tuner", game.Run("click Close", "screen"));
+            }
+        }
+
+        [Fact]
+        public async Task WebTunerServesStateAndAppliesAndSavesEdits()
+        {
+            using (var game = new Game("[Blueprint]\nWebPort = 18792\n", withModel: true))
+            using (var http = new HttpClient { BaseAddress = new System.Uri("http://127.0.0.1:18792/") })
+            {
+                game.Run("build SafeHarborDock 15 30 0");
+                Assert.Contains("<a class='here' href='http://127.0.0.1:8781/'>Safe Harbor</a>", await http.GetStringAsync("/"));
+                string state = await http.GetStringAsync("/state?t=0");
+                Assert.Contains("\"GlobalScale\":18.55", state);
+                Assert.Contains("\"LampScale\":1.0", state);
+
+                await http.PostAsync("/apply?t=0", new StringContent("{\"GlobalX\":2}"));
+                Assert.Contains("model at (2.00, 0.00, 0.00) scale 18.55", game.Run("wait 0.02", "state"));
+                await http.PostAsync("/save?t=0", new StringContent(""));
+                game.Run("wait 0.02");
+                Assert.Contains("\"GlobalX\": 2.0", File.ReadAllText(Path.Combine(game.Host.ConfigDir, "safeharbor_model.json")));
+            }
+        }
+
+        [Fact]
+        public async Task WebRoutesDefaultToTheLargeDockAndRefuseWhatTheyDoNotKnow()
+        {
+            using (var game = new Game("[Blueprint]\nWebPort = 18793\n", withModel: true))
+            using (var http = new HttpClient { BaseAddress = new System.Uri("http://127.0.0.1:18793/") })
+            {
+                Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/nothing")).StatusCode);
+                Assert.Equal(await http.GetStringAsync("/state?t=0"), await http.GetStringAsync("/state"));
+                Assert.Equal(await http.GetStringAsync("/state?t=0"), await http.GetStringAsync("/state?t=x"));
+                Assert.Contains("\"GlobalScale\":1.0", await http.GetStringAsync("/state?t=1"));
+
+                string before = await http.GetStringAsync("/state");
+                await http.PostAsync("/apply", new StringContent("this is not json"));
+                Assert.Contains("bad tuner payload", game.Run("wait 0.02"));
+                Assert.Equal(before, await http.GetStringAsync("/state"));
+            }
+        }
+
+        [Fact]
+        public void BerthLampTintsItsLightPartsGreenOrRed()
+        {
+            using (var game = new Game())
+            {
+                var lamp = new GameObject("lamp");
+                Renderer Part(string name, string shader)
+                {
+                    var part = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                    part.name = name;
+                    part.transform.SetParent(lamp.transform, false);
+                    part.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find(shader));
+                    return part.GetComponent<Renderer>();
+                }
+                Renderer post = Part("post", "Unlit/Color"), bulb = Part("Bulb", "Unlit/Color"), body = Part("body", "Standard");
+                Light light = lamp.AddComponent<Light>();
+                Component berthLamp = lamp.AddComponent(game.PluginType("BerthLamp"));
+                Color open = new Color(0.25f, 1f, 0.35f), closed = new Color(1f, 0.18f, 0.12f);
+
+                game.Call("BerthLamp", "SetOpen", berthLamp, true);
+                Assert.Equal(open, light.color);
+                Assert.Equal(open, bulb.sharedMaterial.color);
+                Assert.Equal(open * 1.5f, body.sharedMaterial.GetColor("_EmissionColor"));
+                Assert.True(body.sharedMaterial.IsKeywordEnabled("_EMISSION"));
+                Assert.Equal(Color.white, post.sharedMaterial.color);
+
+                game.Call("BerthLamp", "SetOpen", berthLamp, false);
+                Assert.Equal(closed, light.color);
+                Assert.Equal(closed, bulb.sharedMaterial.color);
+
+                var plain = new GameObject("plain");
+                Renderer only = Part("post", "Unlit/Color");
+                only.transform.SetParent(plain.transform, false);
+                game.Call("BerthLamp", "SetOpen", plain.AddComponent(game.PluginType("BerthLamp")), true);
+                Assert.Equal(open, only.sharedMaterial.color);
+            }
+        }
+
+        [Fact]
+        public void NavBarMarksOnlyTheCurrentPage()
+        {
+            string html = WebNav.Html("searoute");
+            Assert.Contains("<a class='here' href='http://127.0.0.1:8778/'>SeaRoute</a>", html);
+            Assert.Contains("<a class='' href='http://127.0.0.1:8781/'>Safe Harbor</a>", html);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(html, "class='here'"));
+            Assert.DoesNotContain("class='here'", WebNav.Html("nothing"));
+        }
+    }
+}
