@@ -141,7 +141,7 @@ namespace SafeHarborHost
             GameObject go = Child(prefabs, name);
             go.layer = LayerMask.NameToLayer("vehicle");
             go.AddComponent<ZNetView>();
-            go.AddComponent<Rigidbody>().mass = 1000f;
+            go.AddComponent<Rigidbody>();
             go.AddComponent<ZSyncTransform>();
             go.AddComponent<WearNTear>().m_health = 1000f;
             BoxCollider box = go.AddComponent<BoxCollider>();

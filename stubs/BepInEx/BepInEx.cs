@@ -34,10 +34,7 @@ namespace BepInEx
     {
         public BepInDependency(string dependencyGuid)
         {
-            DependencyGUID = dependencyGuid;
         }
-
-        public string DependencyGUID { get; }
     }
 
     public class PluginInfo
@@ -104,7 +101,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
 
         private void Write(string level, object data)
         {

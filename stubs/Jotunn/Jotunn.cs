@@ -38,7 +38,6 @@ namespace Jotunn
         public static void LogInfo(object data) => s_log.LogInfo(data);
         public static void LogWarning(object data) => s_log.LogWarning(data);
         public static void LogError(object data) => s_log.LogError(data);
-        public static void LogDebug(object data) => s_log.LogDebug(data);
     }
 }
 

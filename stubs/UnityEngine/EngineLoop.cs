@@ -23,7 +23,6 @@ namespace UnityEngine
             Input.s_held = new HashSet<KeyCode>(keys ?? Enumerable.Empty<KeyCode>());
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
-            Time.frameCount++;
 
             MonoBehaviour[] live = s_behaviours.ToArray();
             Each(live, "Update");
@@ -65,7 +64,6 @@ namespace UnityEngine
             s_behaviours.Clear();
             s_pendingDestroy.Clear();
             Time.time = 0f;
-            Time.frameCount = 0;
             GUI.Reset();
         }
 
@@ -124,7 +122,6 @@ namespace UnityEngine
     {
         public static float deltaTime = 1f / 60f;
         public static float time;
-        public static int frameCount;
     }
 
     public static class Screen

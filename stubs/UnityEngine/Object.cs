@@ -334,8 +334,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => m_Enabled && gameObject.activeInHierarchy;
-
         internal virtual void OnEnabledChanged()
         {
         }

@@ -309,7 +309,6 @@ namespace UnityEngine
 
         public bool HasProperty(string name) => shader != null && Array.IndexOf(shader.m_properties, name) >= 0;
         public void SetFloat(string name, float value) => m_floats[name] = value;
-        public float GetFloat(string name) => m_floats.TryGetValue(name, out float v) ? v : 0f;
         public void SetColor(string name, Color value) => m_colors[name] = value;
         public Color GetColor(string name) => m_colors.TryGetValue(name, out Color c) ? c : Color.white;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
@@ -379,8 +378,6 @@ namespace UnityEngine
         {
         }
 
-        public Color GetPixel(int x, int y) => m_pixels[y * width + x];
-
         // Decodes PNG or JPEG; the texture takes the image's size, bottom row first as in Unity.
         internal bool Decode(byte[] data)
         {
@@ -415,12 +412,10 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture.name };
+            return new Sprite { texture = texture, rect = rect, name = texture.name };
         }
     }
 
@@ -503,7 +498,6 @@ namespace UnityEngine
     {
         public RigidbodyConstraints constraints;
         public bool useGravity = true;
-        public float mass = 1f;
         [System.NonSerialized] public Vector3 linearVelocity;
         [System.NonSerialized] public Vector3 angularVelocity;
 

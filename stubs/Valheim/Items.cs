@@ -156,14 +156,12 @@ public class Inventory
     private readonly int m_width;
     private readonly int m_height;
 
-    public Inventory(string name, int width, int height)
+    public Inventory(int width, int height)
     {
-        Name = name;
         m_width = width;
         m_height = height;
     }
 
-    public string Name { get; }
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
 }
@@ -178,7 +176,7 @@ public class Container : MonoBehaviour
     public Inventory GetInventory() => m_inventory;
 
     // Reads the contents; the inventory exists from then on.
-    private void Load() => m_inventory = new Inventory(m_name, m_width, m_height);
+    private void Load() => m_inventory = new Inventory(m_width, m_height);
 }
 
 public class InventoryGui : MonoBehaviour

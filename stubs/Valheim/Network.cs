@@ -43,7 +43,6 @@ public class ZDO
 
     public bool IsValid() => m_valid;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
