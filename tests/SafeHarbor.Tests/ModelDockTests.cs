@@ -30,6 +30,8 @@ namespace SafeHarbor.Tests
                 Assert.Contains("lamp berth 0 at (10.92, 30.93, 8.35) base (-0.22, 0.05, 0.45) green", state);
                 Transform piling = Resources.FindObjectsOfTypeAll<Transform>().First(t => t.name == "SafeHarborPiling0" && t.gameObject.activeInHierarchy);
                 Assert.Equal(20f, piling.GetComponent<Renderer>().bounds.size.y, 3);
+                Transform deck = Resources.FindObjectsOfTypeAll<Transform>().First(t => t.name == "deck_p0" && t.gameObject.activeInHierarchy);
+                Assert.Equal("Dry dock", deck.GetComponent<Hoverable>().GetHoverName());
 
                 string use = game.Run("use", "wait 0.5", "screen", "state");
                 Assert.Contains("Lever: [<color=yellow><b>E</b></color>] Dock controls", use);
