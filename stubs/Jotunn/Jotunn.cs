@@ -68,21 +68,16 @@ namespace Jotunn.Entities
         public CustomPiece(GameObject piecePrefab, bool fixReference, PieceConfig pieceConfig)
         {
             PiecePrefab = piecePrefab;
-            Piece = piecePrefab.GetComponent<Piece>();
-            PieceTable = pieceConfig.PieceTable;
-            Category = pieceConfig.Category;
-            if (Piece != null)
+            Piece piece = piecePrefab.GetComponent<Piece>();
+            if (piece != null)
             {
-                Piece.m_name = pieceConfig.Name;
-                Piece.m_description = pieceConfig.Description;
-                Piece.m_enabled = pieceConfig.Enabled;
+                piece.m_name = pieceConfig.Name;
+                piece.m_description = pieceConfig.Description;
+                piece.m_enabled = pieceConfig.Enabled;
             }
         }
 
         public GameObject PiecePrefab { get; }
-        public Piece Piece { get; }
-        public string PieceTable { get; }
-        public string Category { get; }
     }
 }
 

@@ -155,12 +155,9 @@ namespace UnityEngine
 
     public enum EventType
     {
-        MouseDown = 0,
         MouseUp = 1,
         KeyDown = 4,
-        KeyUp = 5,
         Repaint = 7,
-        Layout = 8,
         Used = 12
     }
 

@@ -16,11 +16,8 @@ namespace UnityEngine
     public enum PrimitiveType
     {
         Sphere,
-        Capsule,
         Cylinder,
-        Cube,
-        Plane,
-        Quad
+        Cube
     }
 
     public class Object
@@ -100,7 +97,6 @@ namespace UnityEngine
         private static Object Clone(Object original, Transform parent, bool pose, Vector3 position, Quaternion rotation)
         {
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is Material material) return new Material(material);
             GameObject source = original is Component c ? c.gameObject : original as GameObject;
             if (source == null) throw new NotSupportedException("Instantiate of " + original.GetType().Name);
 
@@ -276,10 +272,8 @@ namespace UnityEngine
             switch (type)
             {
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Cylinder:
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
-                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
-                default: go.AddComponent<MeshCollider>().sharedMesh = go.GetComponent<MeshFilter>().sharedMesh; break;
+                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                default: go.AddComponent<BoxCollider>(); break;
             }
             return go;
         }

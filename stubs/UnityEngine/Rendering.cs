@@ -82,7 +82,7 @@ namespace UnityEngine
             var verts = new List<Vector3>();
             var tris = new List<int>();
             const int segments = 16;
-            if (type == PrimitiveType.Cylinder || type == PrimitiveType.Capsule)
+            if (type == PrimitiveType.Cylinder)
             {
                 for (int i = 0; i <= segments; i++)
                 {
