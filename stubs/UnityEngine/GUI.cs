@@ -126,12 +126,13 @@ namespace UnityEngine
             return true;
         }
 
-        internal static float Slider(float value)
+        // A queued value is kept within the slider's range, as dragging the real slider is.
+        internal static float Slider(float value, float leftValue, float rightValue)
         {
             int index = s_sliders++;
             if (index == s_slider)
             {
-                value = s_sliderValue;
+                value = Mathf.Clamp(s_sliderValue, Mathf.Min(leftValue, rightValue), Mathf.Max(leftValue, rightValue));
                 s_slider = -1;
                 LastAnswered = true;
             }
@@ -163,7 +164,7 @@ namespace UnityEngine
 
         public static void Label(string text, params GUILayoutOption[] options) => GUI.Record(text);
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Clicked(text);
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => GUI.Slider(value);
+        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => GUI.Slider(value, leftValue, rightValue);
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
 
         public static void EndScrollView()

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine's math types (Vector2/3, Quaternion, Matrix4x4, Mathf, Bounds, Color, Rect, LayerMask): real math, only the members the plugin and host use.
+// Stand-in for UnityEngine's math types (Vector2/3, Quaternion, Matrix4x4, Mathf, Bounds, Color,
+// Rect, LayerMask): real math, only the members the plugin and host use.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -91,7 +92,6 @@ namespace UnityEngine
                 (float)(cx * cy * sz - sx * sy * cz),
                 (float)(cx * cy * cz + sx * sy * sz));
         }
-        public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
         public Vector3 eulerAngles
         {
@@ -126,7 +126,6 @@ namespace UnityEngine
                 }
                 return new Vector3(Wrap360(ex), Wrap360(ey), Wrap360(ez));
             }
-            set { this = Euler(value); }
         }
 
         private static float Wrap360(double rad)
@@ -203,7 +202,7 @@ namespace UnityEngine
     }
 
     // mRC = row R, column C; single-index order is column-major (index = row + 4 * column).
-    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    public struct Matrix4x4
     {
         public float m00, m10, m20, m30;
         public float m01, m11, m21, m31;
@@ -317,27 +316,6 @@ namespace UnityEngine
             inv[11] = -m[0] * m[5] * m[11] + m[0] * m[7] * m[9] + m[4] * m[1] * m[11] - m[4] * m[3] * m[9] - m[8] * m[1] * m[7] + m[8] * m[3] * m[5];
             inv[15] = m[0] * m[5] * m[10] - m[0] * m[6] * m[9] - m[4] * m[1] * m[10] + m[4] * m[2] * m[9] + m[8] * m[1] * m[6] - m[8] * m[2] * m[5];
             return inv;
-        }
-
-        public bool Equals(Matrix4x4 o)
-        {
-            for (int i = 0; i < 16; i++) if (!this[i].Equals(o[i])) return false;
-            return true;
-        }
-        public override bool Equals(object obj) => obj is Matrix4x4 o && Equals(o);
-        public override int GetHashCode()
-        {
-            int h = 0;
-            for (int i = 0; i < 16; i++) h = h * 31 + this[i].GetHashCode();
-            return h;
-        }
-        public override string ToString()
-        {
-            var ci = CultureInfo.InvariantCulture;
-            var sb = new System.Text.StringBuilder();
-            for (int r = 0; r < 4; r++)
-                sb.Append(string.Format(ci, "{0:F5}\t{1:F5}\t{2:F5}\t{3:F5}\n", this[r, 0], this[r, 1], this[r, 2], this[r, 3]));
-            return sb.ToString();
         }
     }
 
@@ -491,7 +469,5 @@ namespace UnityEngine
             }
             return mask;
         }
-
-        public override string ToString() => m_Mask.ToString(CultureInfo.InvariantCulture);
     }
 }

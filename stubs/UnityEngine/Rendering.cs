@@ -248,9 +248,6 @@ namespace UnityEngine
         {
             { "Standard", new[] { "_Color", "_MainTex", "_Cutoff", "_Glossiness", "_Metallic", "_BumpMap", "_EmissionColor", "_EmissionMap" } },
             { "Unlit/Texture", new[] { "_MainTex" } },
-            { "Unlit/Color", new[] { "_Color" } },
-            { "Sprites/Default", new[] { "_MainTex", "_Color" } },
-            { "Legacy Shaders/Diffuse", new[] { "_Color", "_MainTex" } },
             { "Hidden/InternalErrorShader", new string[0] }
         };
 
@@ -313,7 +310,6 @@ namespace UnityEngine
         public Color GetColor(string name) => m_colors.TryGetValue(name, out Color c) ? c : Color.white;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 
     public enum TextureFormat
@@ -411,11 +407,10 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite { texture = texture, rect = rect, name = texture.name };
+            return new Sprite { texture = texture, name = texture.name };
         }
     }
 

@@ -17,7 +17,7 @@ public class Ship : MonoBehaviour, IMonoUpdater
     private void OnDisable() => Instances.Remove(this);
 }
 
-public class ShipControlls : MonoBehaviour, Interactable, Hoverable
+public class ShipControlls : MonoBehaviour, Interactable
 {
     public Transform m_attachPoint;
     public string m_attachAnimation = "attach_chair";
@@ -59,8 +59,6 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable
 
     public long GetUser() => m_userID;
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public string GetHoverText() => "[E] Steer";
-    public string GetHoverName() => "Rudder";
 }
 
 public class WaterVolume : MonoBehaviour

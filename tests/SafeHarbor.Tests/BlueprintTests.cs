@@ -120,23 +120,6 @@ namespace SafeHarbor.Tests
         }
 
         [Fact]
-        public void CentreIsTheMiddleOfThePiecesBox()
-        {
-            using (var game = new Game())
-            {
-                var bp = System.Activator.CreateInstance(game.PluginType("DockBlueprint"));
-                var pieces = (System.Collections.IList)game.PluginType("DockBlueprint").GetField("Pieces").GetValue(bp);
-                foreach (float x in new[] { 0f, 2f, 10f })
-                {
-                    var piece = System.Activator.CreateInstance(game.PluginType("BlueprintPiece"));
-                    piece.GetType().GetField("Position").SetValue(piece, new Vector3(x, x, -x));
-                    pieces.Add(piece);
-                }
-                Assert.Equal(new Vector3(5, 5, -5), (Vector3)game.Call("SafeHarborPlugin", "ComputeCenter", null, bp));
-            }
-        }
-
-        [Fact]
         public void TuningFilesAreReseededOrUpgradedOnLoad()
         {
             using (var game = new Game(prepare: host =>

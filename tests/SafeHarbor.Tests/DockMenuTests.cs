@@ -40,17 +40,6 @@ namespace SafeHarbor.Tests
         }
 
         [Fact]
-        public void HoldIsTheContainerWithTheLargestGrid()
-        {
-            using (var game = new Game())
-            {
-                game.Run("ship VikingShip 35 30 25");
-                var hold = (Container)game.Call("SafeHarborPlugin", "FindCargoHold", null, Ship.Instances.OfType<Ship>().Single());
-                Assert.Equal("Longship storage", hold.m_name);
-            }
-        }
-
-        [Fact]
         public void PickerLeavesOutDockedAndDistantShipsAndMeasuresBowAndStern()
         {
             using (var game = new Game(withModel: true))

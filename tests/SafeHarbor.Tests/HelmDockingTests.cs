@@ -18,6 +18,7 @@ namespace SafeHarbor.Tests
             ZDO s = ship.GetComponent<ZNetView>().GetZDO();
             d.Set("SafeHarbor_ship_0", s.m_uid);
             s.Set("SafeHarbor_dock", d.m_uid);
+            s.Set("SafeHarbor_berth", 0);
         }
 
         [Fact]

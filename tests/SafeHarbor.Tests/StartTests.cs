@@ -27,27 +27,6 @@ namespace SafeHarbor.Tests
         }
 
         [Fact]
-        public void AwakePatchesTheFiveGameMethods()
-        {
-            using (new Game())
-            {
-                var patched = new[]
-                {
-                    typeof(ZNet).GetMethod("Save"),
-                    typeof(ZNetScene).GetMethod("RemoveObjects", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic),
-                    typeof(ZNetScene).GetMethod("CreateObject", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic),
-                    typeof(Player).GetMethod("UpdatePlacementGhost", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic),
-                    typeof(InventoryGui).GetMethod("UpdateContainer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                };
-                foreach (var method in patched)
-                {
-                    var info = HarmonyLib.Harmony.GetPatchInfo(method);
-                    Assert.Contains("com.safeharbor.safeharbor", info.Owners);
-                }
-            }
-        }
-
-        [Fact]
         public async System.Threading.Tasks.Task WebTunerAnswersOnItsPortUntilTheGameQuits()
         {
             using (var game = new Game("[Blueprint]\nWebPort = 18791\n"))

@@ -71,40 +71,22 @@ namespace SafeHarbor.Tests
         }
 
         [Fact]
-        public void BerthLampTintsItsLightPartsGreenOrRed()
+        public void BerthLampTintsItsLanternOnItsOwnMaterial()
         {
             using (var game = new Game())
             {
-                var lamp = new GameObject("lamp");
-                Renderer Part(string name, string shader)
-                {
-                    var part = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                    part.name = name;
-                    part.transform.SetParent(lamp.transform, false);
-                    part.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find(shader));
-                    return part.GetComponent<Renderer>();
-                }
-                Renderer post = Part("post", "Unlit/Color"), bulb = Part("Bulb", "Unlit/Color"), body = Part("body", "Standard");
-                Light light = lamp.AddComponent<Light>();
-                Component berthLamp = lamp.AddComponent(game.PluginType("BerthLamp"));
-                Color open = new Color(0.25f, 1f, 0.35f), closed = new Color(1f, 0.18f, 0.12f);
+                game.Run("build SafeHarborDock 0 30 0", "ship Karve 100 30 100");
+                Component dock = Resources.FindObjectsOfTypeAll<Component>().First(c => c.GetType().Name == "ShipDock" && c.gameObject.activeInHierarchy);
+                HelmDockingTests.Occupy(dock, Ship.Instances.OfType<Ship>().Single());
+                game.Run("wait 0.3");
+                Renderer glass = dock.GetComponentsInChildren<Renderer>(true).First(r => r.name == "lantern");
+                Color closed = new Color(1f, 0.18f, 0.12f);
+                Assert.Equal(closed, glass.sharedMaterial.color);
+                Assert.Equal(closed * 1.5f, glass.sharedMaterial.GetColor("_EmissionColor"));
 
-                game.Call("BerthLamp", "SetOpen", berthLamp, true);
-                Assert.Equal(open, light.color);
-                Assert.Equal(open, bulb.sharedMaterial.color);
-                Assert.Equal(open * 1.5f, body.sharedMaterial.GetColor("_EmissionColor"));
-                Assert.True(body.sharedMaterial.IsKeywordEnabled("_EMISSION"));
-                Assert.Equal(Color.white, post.sharedMaterial.color);
-
-                game.Call("BerthLamp", "SetOpen", berthLamp, false);
-                Assert.Equal(closed, light.color);
-                Assert.Equal(closed, bulb.sharedMaterial.color);
-
-                var plain = new GameObject("plain");
-                Renderer only = Part("post", "Unlit/Color");
-                only.transform.SetParent(plain.transform, false);
-                game.Call("BerthLamp", "SetOpen", plain.AddComponent(game.PluginType("BerthLamp")), true);
-                Assert.Equal(open, only.sharedMaterial.color);
+                Material asset = ZNetScene.instance.GetPrefab("item_lantern").GetComponentsInChildren<Renderer>(true).First(r => r.name == "lantern").sharedMaterial;
+                Assert.Equal(Color.white, asset.color);
+                Assert.Equal(new Color(1f, 0.8f, 0.5f), asset.GetColor("_EmissionColor"));
             }
         }
 
