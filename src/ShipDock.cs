@@ -296,6 +296,10 @@ namespace SafeHarbor
                 // A ship that names another dock, or none, is skipped, so only a ship pointing at
                 // this dock's Uid is reattached.
                 if (shipZdo.GetZDOID("SafeHarbor_dock") != Uid) continue;
+                // A ship that another berth of this dock already records is not recovered.
+                bool recorded = false;
+                for (int b = 1; b < Capacity; b++) recorded |= GetDockedShip(b) == shipZdo.m_uid;
+                if (recorded) continue;
                 AssignShip(0, shipZdo.m_uid);
                 return;
             }

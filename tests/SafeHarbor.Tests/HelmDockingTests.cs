@@ -69,6 +69,25 @@ namespace SafeHarbor.Tests
         }
 
         [Fact]
+        public void ShipInTheLastBerthLeavesTheOthersOpen()
+        {
+            using (var game = new Game(Game.NoWeb + "[Dock]\nBerths = 3\n"))
+            {
+                game.Run("build SafeHarborDock 0 30 0", "ship Karve 20 30 20", "helm", "wait 0.3", "key LeftShift+D", "key Alpha3", "wait 3", "leave");
+                string state = game.State();
+                Assert.Contains("berth 0 at (-9.00, 30.00, 0.00) ship none", state);
+                Assert.Contains("berth 1 at (0.00, 30.00, 0.00) ship none", state);
+                Assert.Contains("berth 2 at (9.00, 30.00, 0.00) ship 1:2", state);
+                Assert.Contains("base (-9.00, 0.00, -8.00) green", state);
+                Assert.Contains("base (0.00, 0.00, -8.00) green", state);
+
+                string menu = game.Run("ship VikingShip 9 30 -5", "helm", "wait 0.5", "screen", "key LeftShift+D", "screen");
+                Assert.Contains("Shift+D to choose dock (2 open)", menu);
+                Assert.Contains("[button] 1.   Dock 1  -  Berth 1   (10 m)   -   Open\n  [button] 2.   Dock 1  -  Berth 2   (10 m)   -   Open", menu.Replace("\r", ""));
+            }
+        }
+
+        [Fact]
         public void FullOrDistantDocksSaySo()
         {
             using (var game = new Game())
