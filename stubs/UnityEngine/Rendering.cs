@@ -271,7 +271,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
         private readonly Dictionary<string, Color> m_colors = new Dictionary<string, Color>();
-        private readonly HashSet<string> m_keywords = new HashSet<string>();
         private static Material s_default;
 
         public Shader shader;
@@ -290,7 +289,6 @@ namespace UnityEngine
             mainTexture = source.mainTexture;
             foreach (KeyValuePair<string, float> f in source.m_floats) m_floats[f.Key] = f.Value;
             foreach (KeyValuePair<string, Color> c in source.m_colors) m_colors[c.Key] = c.Value;
-            m_keywords.UnionWith(source.m_keywords);
         }
 
         internal static Material Default
@@ -308,8 +306,14 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => m_floats[name] = value;
         public void SetColor(string name, Color value) => m_colors[name] = value;
         public Color GetColor(string name) => m_colors.TryGetValue(name, out Color c) ? c : Color.white;
-        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
+        // Nothing reads shader keywords back, so turning one on or off changes nothing here.
+        public void EnableKeyword(string keyword)
+        {
+        }
+
+        public void DisableKeyword(string keyword)
+        {
+        }
     }
 
     public enum TextureFormat
