@@ -53,9 +53,8 @@ namespace SafeHarbor
                 uint chunkType = BitConverter.ToUInt32(data, offset + 4);
                 offset += 8;
                 // A length larger than the remaining bytes ends the scan instead of reading past
-                // the array; a length of 2^31 or more casts to a negative int, passes this check,
-                // and is skipped.
-                if ((int)chunkLen > data.Length - offset) break;
+                // the array; the comparison is unsigned, so a length of 2^31 or more ends it too.
+                if (chunkLen > (uint)(data.Length - offset)) break;
                 // The two chunk types are the little-endian ASCII tags "JSON" and "BIN" padded
                 // with a zero byte. A later chunk of the same type replaces the earlier one.
                 if (chunkType == 0x4E4F534Au)
@@ -80,8 +79,8 @@ namespace SafeHarbor
 
         private static GameObject ParseGLTF(string json, byte[] binData, Shader shader)
         {
-            // If the JSON fails to parse or an exception is thrown, this root object is not
-            // destroyed before null is returned.
+            // If the JSON fails to parse or an exception is thrown, this root object and what was
+            // built under it are destroyed before null is returned.
             GameObject root = new GameObject("SafeHarborModel");
             try
             {
@@ -89,6 +88,7 @@ namespace SafeHarbor
                 if (gltf == null)
                 {
                     Jotunn.Logger.LogWarning("Safe Harbor: failed to parse GLTF JSON.");
+                    UnityEngine.Object.Destroy(root);
                     return null;
                 }
                 Jotunn.Logger.LogInfo($"Safe Harbor: GLTF {(gltf.meshes != null ? gltf.meshes.Length : 0)} meshes, {(gltf.nodes != null ? gltf.nodes.Length : 0)} nodes, {(gltf.materials != null ? gltf.materials.Length : 0)} materials.");
@@ -165,10 +165,6 @@ namespace SafeHarbor
                         m.name = $"{mesh.name ?? $"Mesh_{mi}"}_{pi}";
                         if (prim.attributes != null && prim.attributes.POSITION >= 0 && prim.attributes.POSITION < accessors.Length)
                             m.vertices = ReadVec3Accessor(accessors[prim.attributes.POSITION], bufferViews, binData);
-                        if (prim.attributes != null && prim.attributes.NORMAL >= 0 && prim.attributes.NORMAL < accessors.Length)
-                            m.normals = ReadVec3Accessor(accessors[prim.attributes.NORMAL], bufferViews, binData);
-                        else
-                            m.RecalculateNormals();
                         if (prim.attributes != null && prim.attributes.TEXCOORD_0 >= 0 && prim.attributes.TEXCOORD_0 < accessors.Length)
                             m.uv = ReadVec2Accessor(accessors[prim.attributes.TEXCOORD_0], bufferViews, binData);
                         if (prim.indices >= 0 && prim.indices < accessors.Length)
@@ -181,6 +177,11 @@ namespace SafeHarbor
                                 m.triangles = tris;
                             }
                         }
+                        // Missing normals are recalculated from the triangles, so only once they are set.
+                        if (prim.attributes != null && prim.attributes.NORMAL >= 0 && prim.attributes.NORMAL < accessors.Length)
+                            m.normals = ReadVec3Accessor(accessors[prim.attributes.NORMAL], bufferViews, binData);
+                        else
+                            m.RecalculateNormals();
                         int nv = m.vertexCount;
                         // Every vertex gets a white vertex color so that shaders which multiply by
                         // vertex color show the texture unchanged.
@@ -245,8 +246,7 @@ namespace SafeHarbor
                                     if (ni >= 0 && ni < nodeGOs.Length)
                                     {
                                         // Only the first scene that contributes at least one valid
-                                        // node is attached; roots in later scenes remain
-                                        // unparented at the top of the Unity scene.
+                                        // node is attached; nodes outside it are destroyed below.
                                         nodeGOs[ni].transform.SetParent(root.transform, false);
                                         attachedToScene = true;
                                     }
@@ -262,6 +262,14 @@ namespace SafeHarbor
                         {
                             if (nodeGOs[i].transform.parent == null)
                                 nodeGOs[i].transform.SetParent(root.transform, false);
+                        }
+                    }
+                    else
+                    {
+                        for (int i = 0; i < nodeGOs.Length; i++)
+                        {
+                            if (nodeGOs[i].transform.parent == null)
+                                UnityEngine.Object.Destroy(nodeGOs[i]);
                         }
                     }
                 }
@@ -293,6 +301,7 @@ namespace SafeHarbor
             catch (Exception e)
             {
                 Jotunn.Logger.LogError($"Safe Harbor: error parsing GLTF: {e}");
+                UnityEngine.Object.Destroy(root);
                 return null;
             }
         }

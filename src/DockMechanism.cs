@@ -15,7 +15,7 @@ namespace SafeHarbor
         public const string GearName  = "tripo_part_13";
 
         /// <summary>
-        /// The gear's turn when the lever is fully thrown, about the local Z axis.
+        /// The turn of the lever and the gear when the lever is fully thrown, about the local Z axis.
         /// </summary>
         const float PullDegrees = -45f;
 
@@ -38,10 +38,10 @@ namespace SafeHarbor
                 return;
             }
 
-            // Both parts pivot about the centre of the gear's geometry.
-            var pivot = PartCenter(gear);
-            // The gear is shifted first because the pivot was measured in its frame; the lever
-            // takes the same point, so it only lines up when both parts share one parent.
+            // Both parts pivot about the centre of the gear's geometry, taken from the gear's frame
+            // into its parent's.
+            var pivot = gear.localPosition + gear.localRotation * Vector3.Scale(gear.localScale, PartCenter(gear));
+            // The lever takes the same point, so it only lines up when both parts share one parent.
             ShiftPivot(gear,  pivot);
             ShiftPivot(lever, pivot);
 
@@ -157,7 +157,7 @@ namespace SafeHarbor
             Quaternion turn = Quaternion.Euler(0f, 0f, deg);
 
             // ABSOLUTE every frame, so an accumulating Rotate never drifts.
-            m_lever.localRotation = m_leverRest;
+            m_lever.localRotation = m_leverRest * turn;
             m_gear.localRotation = m_gearRest * turn;
         }
 
@@ -255,8 +255,10 @@ namespace SafeHarbor
             // The pivot is given in the part's parent space, so the difference is the offset to
             // add to localPosition.
             Vector3 t = pivotInParent - part.localPosition;
+            // The children sit in the part's own frame, so they move back by t taken into it.
+            Vector3 back = Matrix4x4.TRS(Vector3.zero, part.localRotation, part.localScale).inverse.MultiplyVector(t);
             for (int i = 0; i < part.childCount; i++)
-                part.GetChild(i).localPosition -= t;
+                part.GetChild(i).localPosition -= back;
             part.localPosition += t;
         }
     }

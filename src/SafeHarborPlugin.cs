@@ -314,7 +314,7 @@ namespace SafeHarbor
             UpdatePendingBoard();
             UpdatePrompt();
             ProcessWebQueue();
-            if (GuiKey.Value.IsPressed())
+            if (GuiKey.Value.IsDown())
             {
                 m_guiOpen = !m_guiOpen;
                 if (m_guiOpen)
@@ -933,7 +933,7 @@ namespace SafeHarbor
                 CurrentPrompt = KeyLabel() + " to undock";
                 m_menuOpen = false;
 
-                if (DockKey.Value.IsPressed())
+                if (DockKey.Value.IsDown())
                 {
                     linked.BeginUndock();
                     SetDockLever(linked.Dock, false);
@@ -952,7 +952,7 @@ namespace SafeHarbor
             List<BerthChoice> choices = GatherChoices(ship);
             if (choices.Count == 0)
             {
-                if (DockKey.Value.IsPressed())
+                if (DockKey.Value.IsDown())
                 {
                     Message("No docks in range.");
                 }
@@ -972,7 +972,7 @@ namespace SafeHarbor
                 ? KeyLabel() + " to choose dock (" + open + " open)"
                 : "Safe Harbor: all berths occupied";
 
-            if (DockKey.Value.IsPressed())
+            if (DockKey.Value.IsDown())
             {
                 m_menuOpen = true;
                 m_menuShip = ship;
@@ -3016,7 +3016,7 @@ namespace SafeHarbor
             if (apply != null)
             {
                 int target = s_pendingApplyTarget;
-                s_pendingApply = null;
+                System.Threading.Interlocked.CompareExchange(ref s_pendingApply, null, apply);
 
                 DockBlueprint blueprint = target == 1 ? SmallBlueprint : Blueprint;
                 DockTuning tuning = target == 1 ? SmallTuning : Tuning;

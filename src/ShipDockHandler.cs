@@ -213,9 +213,10 @@ namespace SafeHarbor
                     }
                     break;
 
-                // After undocking the handler lingers about 10 s, holding the exit pose (but not
-                // the release push) and keeping the ship marked free. It stops early if another
-                // handler on the same ship has taken a berth, so the two do not fight over the pose.
+                // After undocking the handler lingers about 10 s, holding the exit heading while the
+                // release push carries the ship on, and keeping the ship marked free. It stops early
+                // if another handler on the same ship has taken a berth, so the two do not fight over
+                // the pose.
                 case Phase.Idle:
                     if (m_cleanupAt > 0f)
                     {
@@ -226,6 +227,7 @@ namespace SafeHarbor
                         else
                         {
                             Vector3 push = m_body.linearVelocity;
+                            m_targetPos += push * Time.deltaTime;
                             SetPose(m_targetPos, m_targetRot);
                             m_body.linearVelocity = push;
                             ClearPersistence();

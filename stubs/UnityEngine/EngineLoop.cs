@@ -21,6 +21,7 @@ namespace UnityEngine
         public static void RunFrame(float deltaTime, IEnumerable<KeyCode> keys)
         {
             Input.s_held = new HashSet<KeyCode>(keys ?? Enumerable.Empty<KeyCode>());
+            Input.s_down = new HashSet<KeyCode>(Input.s_held.Except(Input.s_last));
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
 
@@ -42,7 +43,8 @@ namespace UnityEngine
             GUI.EndFrame();
 
             DestroyPending();
-            Input.s_held.Clear();
+            Input.s_last = Input.s_held;
+            Input.s_held = Input.s_down = new HashSet<KeyCode>();
         }
 
         /// <summary>Carries out the destroys asked for so far, as the end of a frame does.</summary>
@@ -64,6 +66,7 @@ namespace UnityEngine
             s_behaviours.Clear();
             s_pendingDestroy.Clear();
             Time.time = 0f;
+            Input.s_last = new HashSet<KeyCode>();
             GUI.Reset();
         }
 
@@ -145,12 +148,12 @@ namespace UnityEngine
 
     public static class Input
     {
-        internal static HashSet<KeyCode> s_held = new HashSet<KeyCode>();
+        internal static HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = s_held, s_last = s_held;
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
 
-        // A key the host holds is held for one frame, so it goes down in that same frame.
-        public static bool GetKeyDown(KeyCode key) => s_held.Contains(key);
+        // A key goes down in the frame it is held in when it was not held in the frame before.
+        public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
     }
 
     public enum EventType

@@ -34,7 +34,7 @@ namespace SafeHarbor.Tests
 
                 string deployed = game.Run("leave", "use", "click Dock storage", "use", "click Deploy ship", "wait 2", "state");
                 Assert.Contains("[Message] Ship undocked.", deployed);
-                Assert.Contains("ship VikingShip(Clone) at (15.00, 30.00, 31.00)", deployed);
+                Assert.Contains("ship VikingShip(Clone) at (15.00, 30.00, 33.00)", deployed);
                 Assert.Contains("container none", deployed);
             }
         }

@@ -45,7 +45,9 @@ namespace SafeHarbor.Tests
                 Assert.Contains("[Message] Undocking...", game.Run("key LeftShift+D"));
                 string undocked = game.Run("wait 2", "state");
                 Assert.Contains("[Message] Ship undocked.", undocked);
-                Assert.Contains("ship VikingShip(Clone) at (31.00, 30.00, 0.00) rotation (0.00, 90.00, 0.00) velocity (4.00, 0.00, 0.00) "
+                // Released at x = 31, the ship is carried on by its 4 m/s push.
+                Assert.Equal(33.07f, ShipNamed("VikingShip").transform.position.x, 1);
+                Assert.Contains("rotation (0.00, 90.00, 0.00) velocity (4.00, 0.00, 0.00) "
                     + "constraints None gravity true handler idle zdo 1:2 SafeHarbor_free=1", undocked);
                 Assert.Contains("berth 0 at (0.00, 30.00, 0.00) ship none", undocked);
                 Assert.Contains("base (0.00, 0.00, -8.00) green", undocked);

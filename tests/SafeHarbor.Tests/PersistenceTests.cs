@@ -35,7 +35,7 @@ namespace SafeHarbor.Tests
                 Assert.Contains("[Message] Ship undocked.", game.Run("use", "click Deploy ship", "wait 2"));
                 state = game.Run("reload", "wait 1", "state");
                 Assert.Contains("berth 0 at (15.00, 30.26, 0.00) ship none", state);
-                Assert.Contains("ship VikingShip(Clone) at (15.00, 30.00, 31.00) rotation (0.00, 0.00, 0.00) velocity (0.00, 0.00, 0.00) constraints None gravity true handler none", state);
+                Assert.Contains("ship VikingShip(Clone) at (15.00, 30.00, 33.00) rotation (0.00, 0.00, 0.00) velocity (0.00, 0.00, 0.00) constraints None gravity true handler none", state);
             }
         }
 

@@ -16,7 +16,8 @@ namespace SafeHarbor.Tests
         {
             using (var game = new Game())
             {
-                string screen = game.Run("build SafeHarborDock 0 30 0", "key LeftAlt+L", "screen");
+                // Held over two frames, the shortcut opens the tuner once.
+                string screen = game.Run("build SafeHarborDock 0 30 0", "key LeftAlt+L", "key LeftAlt+L", "screen");
                 Assert.Contains("== Safe Harbor Tuner ==", screen);
                 Assert.Contains("Lamp X  0.00\n  [slider 0] 0.00", screen.Replace("\r", ""));
                 Assert.Contains("[button] (use base piece material)\n  [button] darkwood\n  [button] Default-Material\n  [button] iron_metal\n"
