@@ -2747,7 +2747,8 @@ namespace SafeHarbor
                 Ship ship;
                 ShipDockHandler handler;
                 int berth;
-                if (!TryGetDockedShip(dock, out ship, out handler, out berth))
+                // Only a ship that has finished docking has a docked pose to record.
+                if (!TryGetDockedShip(dock, out ship, out handler, out berth) || handler == null || !handler.IsDocked)
                 {
                     continue;
                 }

@@ -174,6 +174,8 @@ namespace SafeHarbor
         {
             if (m_ship == null || m_body == null || m_dock == null)
             {
+                // A ship whose dock is gone is let go, so it is not left frozen.
+                if (m_phase != Phase.Idle) ReleaseLock();
                 Destroy(this);
                 return;
             }

@@ -55,6 +55,20 @@ namespace SafeHarbor.Tests
         }
 
         [Fact]
+        public void ARemovedDockLetsItsShipGo()
+        {
+            using (var game = new Game())
+            {
+                game.Run("build SafeHarborDock 0 30 0", "ship VikingShip 20 30 20", "helm", "wait 0.5", "key LeftShift+D", "key Alpha1", "wait 3");
+                // Removed as the Hammer removes a piece: its ZDO and its object.
+                Component dock = DockAt(0, 0);
+                ZDOMan.instance.DestroyZDO(dock.GetComponent<ZNetView>().GetZDO());
+                Object.Destroy(dock.gameObject);
+                Assert.Contains("constraints None gravity true handler none", game.Run("wait 0.1", "state"));
+            }
+        }
+
+        [Fact]
         public void DockChoicesListOpenBerthsFirstThenNearer()
         {
             using (var game = new Game())

@@ -17,7 +17,9 @@ namespace SafeHarbor.Tests
         {
             using (var game = new Game(withModel: true))
             {
-                game.Run("build SafeHarborDock 15 30 0", "ship VikingShip 35 30 25", "use", "click Dock ship", "key Alpha1", "wait 3");
+                // A save during the glide records no pose.
+                game.Run("build SafeHarborDock 15 30 0", "ship VikingShip 35 30 25", "use", "click Dock ship", "key Alpha1", "wait 1", "save", "wait 2");
+                Assert.Contains("\"HasShipPose\": false", File.ReadAllText(Path.Combine(game.Host.ConfigDir, "safeharbor_model.json")));
                 string reloaded = game.Run("reload", "wait 0.02", "state");
                 Assert.Contains("LoadDocked: re-cradled ship instantly into berth 0.", reloaded);
                 Assert.Contains("relocked ship into berth 0 after load.", reloaded);
