@@ -265,12 +265,6 @@ namespace BepInEx.Configuration
         public KeyCode MainKey => m_keys != null && m_keys.Length > 0 ? m_keys[0] : KeyCode.None;
         public IEnumerable<KeyCode> Modifiers => m_keys?.Skip(1) ?? Enumerable.Empty<KeyCode>();
 
-        /// <summary>The main key is held while every modifier is held.</summary>
-        public bool IsPressed()
-        {
-            return MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
-        }
-
         /// <summary>The main key goes down this frame while every modifier is held.</summary>
         public bool IsDown()
         {
