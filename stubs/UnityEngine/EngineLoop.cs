@@ -21,7 +21,6 @@ namespace UnityEngine
         public static void RunFrame(float deltaTime, IEnumerable<KeyCode> keys)
         {
             Input.s_held = new HashSet<KeyCode>(keys ?? Enumerable.Empty<KeyCode>());
-            Input.s_down = new HashSet<KeyCode>(Input.s_held.Except(Input.s_last));
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
 
@@ -44,7 +43,7 @@ namespace UnityEngine
 
             DestroyPending();
             Input.s_last = Input.s_held;
-            Input.s_held = Input.s_down = new HashSet<KeyCode>();
+            Input.s_held = new HashSet<KeyCode>();
         }
 
         /// <summary>Carries out the destroys asked for so far, as the end of a frame does.</summary>
@@ -148,12 +147,12 @@ namespace UnityEngine
 
     public static class Input
     {
-        internal static HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = s_held, s_last = s_held;
+        internal static HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_last = new HashSet<KeyCode>();
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
 
         // A key goes down in the frame it is held in when it was not held in the frame before.
-        public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => s_held.Contains(key) && !s_last.Contains(key);
     }
 
     public enum EventType
