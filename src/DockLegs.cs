@@ -19,8 +19,8 @@ namespace SafeHarbor
             float modelScale = Mathf.Max(0.001f, Mathf.Abs(model.localScale.x));
             float halfLength = Length / (2f * modelScale); 
             float diameter = Diameter / modelScale;
-            int i = Mathf.Min(transform.childCount, Anchors.Length);
-            for (int j = 0; j < i; ++j)
+            int count = Mathf.Min(transform.childCount, Anchors.Length);
+            for (int j = 0; j < count; ++j)
             {
                 Transform leg = transform.GetChild(j);
                 Vector3 anchor = Anchors[j];

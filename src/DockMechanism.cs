@@ -46,17 +46,17 @@ namespace SafeHarbor
             ShiftPivot(lever, pivot);
 
             // Install on the LEVER (the PULL).
-            DockMechanism b = lever.GetComponent<DockMechanism>();
+            DockMechanism mechanism = lever.GetComponent<DockMechanism>();
             // Reusing an existing component keeps a second Install on the same model from stacking
             // a second mechanism on the lever.
-            if (b == null) b = lever.gameObject.AddComponent<DockMechanism>();
-            b.m_lever = lever;
-            b.m_gear = gear;
+            if (mechanism == null) mechanism = lever.gameObject.AddComponent<DockMechanism>();
+            mechanism.m_lever = lever;
+            mechanism.m_gear = gear;
             // The rest poses are read after ShiftPivot has moved the parts, so every later turn is
             // applied about the gear's centre.
-            b.m_leverRest = lever.localRotation;
-            b.m_gearRest = gear.localRotation;
-            b.m_ready = true;
+            mechanism.m_leverRest = lever.localRotation;
+            mechanism.m_gearRest = gear.localRotation;
+            mechanism.m_ready = true;
             AddSwitchHotspot(lever);
             if (model.GetComponent<DockUse>() == null) model.gameObject.AddComponent<DockUse>();
             Jotunn.Logger.LogInfo($"Safe Harbor: lever {LeverName} drives gear {GearName}.");
@@ -133,12 +133,12 @@ namespace SafeHarbor
             // with no free berth the lever starts fully thrown.
             if (!m_poseSynced)
             {
-                var ship = GetComponentInParent<ShipDock>();
-                var nview = ship != null ? ship.GetComponent<ZNetView>() : null;
+                var dock = GetComponentInParent<ShipDock>();
+                var nview = dock != null ? dock.GetComponent<ZNetView>() : null;
                 if (nview != null && nview.IsValid())
                 {
                     m_poseSynced = true;
-                    if (!ship.TryFindFreeBerth(out _))
+                    if (!dock.TryFindFreeBerth(out _))
                     {
                         m_goal = 1f;
                         // Setting the shown value too makes the lever appear thrown at once
@@ -176,7 +176,6 @@ namespace SafeHarbor
 
         public string GetHoverText()
         {
-            var dock = GetComponentInParent<ShipDock>();
             return HoverLabel() + "Dock controls";
         }
 
@@ -254,12 +253,13 @@ namespace SafeHarbor
         {
             // The pivot is given in the part's parent space, so the difference is the offset to
             // add to localPosition.
-            Vector3 t = pivotInParent - part.localPosition;
-            // The children sit in the part's own frame, so they move back by t taken into it.
-            Vector3 back = Matrix4x4.TRS(Vector3.zero, part.localRotation, part.localScale).inverse.MultiplyVector(t);
+            Vector3 offset = pivotInParent - part.localPosition;
+            // The children sit in the part's own frame, so they move back by the offset taken into
+            // it.
+            Vector3 back = Matrix4x4.TRS(Vector3.zero, part.localRotation, part.localScale).inverse.MultiplyVector(offset);
             for (int i = 0; i < part.childCount; i++)
                 part.GetChild(i).localPosition -= back;
-            part.localPosition += t;
+            part.localPosition += offset;
         }
     }
 }

@@ -27,7 +27,6 @@ namespace SafeHarbor
 
         public string GetHoverText()
         {
-            var dock = GetComponentInParent<ShipDock>();
             return DockMechanism.HoverLabel() + "Dock controls";
         }
 
