@@ -254,7 +254,7 @@ namespace SafeHarbor
                 ZDO shipZdo = ZDOMan.instance.GetZDO(shipId);
                 // A link is dropped only when the ship ZDO is loaded, is flagged SafeHarbor_free,
                 // and has no live handler docking or docked; an unloaded ship keeps its berth.
-                if (shipZdo == null || shipZdo.GetInt("SafeHarbor_free", 0) == 0 ||
+                if (shipZdo == null || shipZdo.GetInt(ShipDockHandler.FreeZdoKey, 0) == 0 ||
                     ShipIsDockingAgain(shipId)) continue;
                 dockZdo.RemoveZDOID(key);
             }
@@ -292,7 +292,7 @@ namespace SafeHarbor
                 ZNetView shipNview = ship.GetComponent<ZNetView>();
                 if (shipNview == null || !shipNview.IsValid()) continue;
                 ZDO shipZdo = shipNview.GetZDO();
-                if (shipZdo == null || shipZdo.GetInt("SafeHarbor_free", 0) != 0) continue;
+                if (shipZdo == null || shipZdo.GetInt(ShipDockHandler.FreeZdoKey, 0) != 0) continue;
                 // A ship that names another dock, or none, is skipped, so only a ship pointing at
                 // this dock's Uid is reattached.
                 if (shipZdo.GetZDOID("SafeHarbor_dock") != Uid) continue;
@@ -469,7 +469,7 @@ namespace SafeHarbor
 
             // The free flag is checked before the dock link, so a released ship never belongs here
             // even if it still names this dock.
-            if (z.GetInt("SafeHarbor_free", 0) != 0)
+            if (z.GetInt(ShipDockHandler.FreeZdoKey, 0) != 0)
             {
                 belongs = false;
                 return true;
@@ -484,7 +484,7 @@ namespace SafeHarbor
         {
             if (id.IsNone() || ZDOMan.instance == null) return false;
             ZDO z = ZDOMan.instance.GetZDO(id);
-            return z != null && z.GetInt("SafeHarbor_free", 0) != 0;
+            return z != null && z.GetInt(ShipDockHandler.FreeZdoKey, 0) != 0;
         }
 
         static bool ShipStillExists(ZDOID id)

@@ -515,7 +515,7 @@ namespace SafeHarbor
                 zdo.RemoveInt(BerthZdoKey);
                 // The free flag and the dock and berth keys are kept mutually exclusive:
                 // RememberLink removes the flag, and this removes the keys.
-                zdo.Set(FreeZdoKey, (int)1);
+                zdo.Set(FreeZdoKey, 1);
             }
         }
 
