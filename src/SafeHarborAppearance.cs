@@ -131,12 +131,12 @@ internal static class SafeHarborAppearance
             renderer.enabled = false;
 
         // Remove the placeholder's colliders.
-        var importerColliders = prefab.GetComponentsInChildren<Collider>(true);
-        for (int i = 0; i < importerColliders.Length; i++)
+        var placeholderColliders = prefab.GetComponentsInChildren<Collider>(true);
+        for (int i = 0; i < placeholderColliders.Length; i++)
         {
             // DestroyImmediate so the placeholder colliders are gone before the model's use
             // targets are set up in the same call.
-            if (importerColliders[i] != null) UnityEngine.Object.DestroyImmediate(importerColliders[i]);
+            if (placeholderColliders[i] != null) UnityEngine.Object.DestroyImmediate(placeholderColliders[i]);
         }
 
         if (tuning == null) tuning = new DockTuning();
@@ -386,7 +386,7 @@ internal static class SafeHarborAppearance
     /// <summary>
     /// Builds a dock out of individual Valheim building pieces (the "load all" path). Each
     /// blueprint piece is a real prefab cloned into the root with its original local transform,
-    /// then adjusted by that piece's F1 fine-tune and everything by the global transform. Keeping
+    /// then adjusted by that piece's fine-tune and everything by the global transform. Keeping
     /// every floor / wall as its own piece means every gap is real and the dock is walkable on top.
     /// </summary>
     public static void ApplyBlueprint(GameObject prefab, DockBlueprint blueprint, Vector3 center,
@@ -437,7 +437,7 @@ internal static class SafeHarborAppearance
         }
     }
 
-    /// <summary>Positions one blueprint piece: built value, plus its F1 offset / yaw / scale.</summary>
+    /// <summary>Positions one blueprint piece: built value, plus its tuned offset / yaw / scale.</summary>
     public static void ApplyPieceTransform(Transform child, BlueprintPiece piece, int index, DockTuning tuning,
                                            Vector3 center, Quaternion globalRot, Vector3 globalOffset, float globalScale)
     {

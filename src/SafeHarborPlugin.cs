@@ -208,7 +208,7 @@ namespace SafeHarbor
 
             s_instance = this;
 
-            Logger.LogInfo("Safe Harbor 1.0.29 loading...");
+            Logger.LogInfo("Safe Harbor " + PluginVersion + " loading...");
             new Harmony(PluginGUID).PatchAll(typeof(SafeHarborPlugin));
             LoadBlueprintAndTuning();
             BuildVariants();
@@ -243,9 +243,7 @@ namespace SafeHarbor
                 Pilings = AddPilings.Value,
                 PilingLength = PilingLength.Value,
                 LampScale = LampScale.Value,
-                UseModel = string.IsNullOrEmpty(DockModelPath)
-                    ? false
-                    : !string.IsNullOrEmpty(DockModelPath),
+                UseModel = !string.IsNullOrEmpty(DockModelPath),
                 UseBlueprint = UseBlueprint.Value && Blueprint != null
                     && string.IsNullOrEmpty(DockModelPath),
                 Wood = 40,
@@ -476,10 +474,10 @@ namespace SafeHarbor
                         }
                         else
                         {
-                            Vector3 lampLocal;
+                            Vector3 berthLocal;
                             float span;
                             SafeHarborAppearance.ApplyModel(prefab, model, Tuning, lamp, StatusLights.Value,
-                                out lampLocal, out span);
+                                out berthLocal, out span);
                             dock.IsModel = true;
                             dock.BerthCount = variant.Berths;
                             dock.BerthSpacing = Mathf.Max(1.0f, variant.BerthSpacing);
@@ -497,10 +495,10 @@ namespace SafeHarbor
                         DockBlueprint blueprint = variant.Small ? SmallBlueprint : Blueprint;
                         DockTuning tune = variant.Small ? SmallTuning : Tuning;
                         Vector3 center = variant.Small ? SmallCenter : BlueprintCenter;
-                        Vector3 lampLocal;
+                        Vector3 berthLocal;
                         float span;
                         SafeHarborAppearance.ApplyBlueprint(prefab, blueprint, center, tune, lamp,
-                            StatusLights.Value, out lampLocal, out span);
+                            StatusLights.Value, out berthLocal, out span);
                         // Each blueprint holds one ship, so the docking code runs as single-berth.
                         dock.IsBlueprint = true;
                         dock.IsSmall = variant.Small;
@@ -1977,7 +1975,7 @@ namespace SafeHarbor
             bool busy = handler != null && handler.IsBusy;
             // Deploy and Board need a settled docked ship. A ship with no handler yet counts,
             // because ChooseDeploy creates one.
-            bool docking = docked && !busy && (handler == null || handler.IsDocked);
+            bool settled = docked && !busy && (handler == null || handler.IsDocked);
             string shipName = docked ? ShipLabel(ship) : "";
             string[] labels =
             {
@@ -1992,8 +1990,8 @@ namespace SafeHarbor
             bool[] enabled =
             {
                 !docked && !unloadedOccupant,
-                docking,
-                docking,
+                settled,
+                settled,
                 docked
             };
 
@@ -2807,7 +2805,7 @@ namespace SafeHarbor
         {
             if (s_placementGhost == null)
             {
-                s_placementGhost = HarmonyLib.AccessTools.Field(typeof(Player), "m_placementGhost");
+                s_placementGhost = AccessTools.Field(typeof(Player), "m_placementGhost");
             }
             if (s_placementGhost == null || __instance == null)
             {
@@ -3184,15 +3182,15 @@ namespace SafeHarbor
                 for (int i = 0; i < px.Length; i++)
                 {
                     Color c = px[i];
-                    float lum = Mathf.Min(c.r, c.b) - c.g; // how far red and blue rise above green
+                    float magenta = Mathf.Min(c.r, c.b) - c.g; // how far red and blue rise above green
 
-                    if (lum > 0.35f)
+                    if (magenta > 0.35f)
                     {
                         c.a = 0f;
                     }
-                    else if (lum > 0.08f)
+                    else if (magenta > 0.08f)
                     {
-                        c.a = Mathf.Clamp01(1f - (lum - 0.08f) / 0.27f);
+                        c.a = Mathf.Clamp01(1f - (magenta - 0.08f) / 0.27f);
                     }
                     px[i] = c;
                 }
@@ -3338,16 +3336,16 @@ namespace SafeHarbor
         {
             List<GameObject> list = CollectPiecePrefabs();
 
-            List<System.Collections.Generic.KeyValuePair<string, float>> scored = new List<System.Collections.Generic.KeyValuePair<string, float>>();
+            List<KeyValuePair<string, float>> scored = new List<KeyValuePair<string, float>>();
             for (int i = 0; i < list.Count; i++)
             {
                 if (list[i] != null)
                 {
-                    scored.Add(new System.Collections.Generic.KeyValuePair<string, float>(list[i].name, ScorePiece(list[i])));
+                    scored.Add(new KeyValuePair<string, float>(list[i].name, ScorePiece(list[i])));
                 }
             }
 
-            scored.Sort(delegate(System.Collections.Generic.KeyValuePair<string, float> a, System.Collections.Generic.KeyValuePair<string, float> b)
+            scored.Sort(delegate(KeyValuePair<string, float> a, KeyValuePair<string, float> b)
             {
                 return b.Value.CompareTo(a.Value);
             });
@@ -3379,14 +3377,14 @@ namespace SafeHarbor
             RemoveNullZdos(currentNearObjects);
             RemoveNullZdos(currentDistantObjects);
 
-            System.Collections.Generic.Dictionary<ZDO, ZNetView> instances = CurrentInstances();
+            Dictionary<ZDO, ZNetView> instances = CurrentInstances();
             if (instances == null || instances.Count == 0)
             {
                 return;
             }
 
             int broken = 0;
-            foreach (System.Collections.Generic.KeyValuePair<ZDO, ZNetView> kv in instances)
+            foreach (KeyValuePair<ZDO, ZNetView> kv in instances)
             {
                 ZNetView v = kv.Value;
                 if (v == null || v.GetZDO() == null)
@@ -3403,8 +3401,8 @@ namespace SafeHarbor
             // is still enumerating it. Entries are re-keyed by each view's current ZDO.
             // s_instancesField is non-null here, because CurrentInstances returned a dictionary
             // only after resolving it.
-            System.Collections.Generic.Dictionary<ZDO, ZNetView> cleaned = new System.Collections.Generic.Dictionary<ZDO, ZNetView>(instances.Count);
-            foreach (System.Collections.Generic.KeyValuePair<ZDO, ZNetView> kv in instances)
+            Dictionary<ZDO, ZNetView> cleaned = new Dictionary<ZDO, ZNetView>(instances.Count);
+            foreach (KeyValuePair<ZDO, ZNetView> kv in instances)
             {
                 ZNetView v = kv.Value;
                 if (v == null)
@@ -3441,7 +3439,7 @@ namespace SafeHarbor
             }
         }
 
-        private static System.Collections.Generic.Dictionary<ZDO, ZNetView> CurrentInstances()
+        private static Dictionary<ZDO, ZNetView> CurrentInstances()
         {
             if (ZNetScene.instance == null)
             {
@@ -3459,7 +3457,7 @@ namespace SafeHarbor
                 return null;
             }
 
-            return s_instancesField.GetValue(ZNetScene.instance) as System.Collections.Generic.Dictionary<ZDO, ZNetView>;
+            return s_instancesField.GetValue(ZNetScene.instance) as Dictionary<ZDO, ZNetView>;
         }
 
         /// <summary>
@@ -3529,7 +3527,7 @@ namespace SafeHarbor
                 return;
             }
 
-            System.Collections.Generic.Dictionary<ZDO, ZNetView> instances = CurrentInstances();
+            Dictionary<ZDO, ZNetView> instances = CurrentInstances();
             if (instances != null)
             {
                 instances.Remove(zdo);
@@ -3637,7 +3635,7 @@ namespace SafeHarbor
             {
                 foreach (GameObject go in ZNetScene.instance.m_prefabs)
                 {
-                    if (go != null && string.Equals(go.name, name, System.StringComparison.OrdinalIgnoreCase))
+                    if (go != null && string.Equals(go.name, name, StringComparison.OrdinalIgnoreCase))
                     {
                         return go;
                     }
@@ -3648,7 +3646,7 @@ namespace SafeHarbor
             {
                 foreach (GameObject go in ObjectDB.instance.m_items)
                 {
-                    if (go != null && string.Equals(go.name, name, System.StringComparison.OrdinalIgnoreCase))
+                    if (go != null && string.Equals(go.name, name, StringComparison.OrdinalIgnoreCase))
                     {
                         return go;
                     }
@@ -3660,7 +3658,7 @@ namespace SafeHarbor
             {
                 foreach (Piece p in pieces)
                 {
-                    if (p != null && string.Equals(p.gameObject.name, name, System.StringComparison.OrdinalIgnoreCase))
+                    if (p != null && string.Equals(p.gameObject.name, name, StringComparison.OrdinalIgnoreCase))
                     {
                         return p.gameObject;
                     }
