@@ -182,12 +182,7 @@ th,td{border-bottom:1px solid #2a2f35;padding:2px 6px;text-align:left;white-spac
 tr:nth-child(even){background:#20252b}
 .grp{margin-top:6px}
 #rows{overflow:auto}
-nav.top{position:sticky;top:0;z-index:20;font-family:Segoe UI,Arial,sans-serif;background:#0d1219;border-bottom:1px solid #2b3b4c;padding:6px 14px;display:flex;align-items:center;gap:6px;flex-wrap:wrap}
-nav.top .brand{color:#7f8fa0;font-size:11px;text-transform:uppercase;letter-spacing:.6px;margin-right:8px}
-nav.top a{color:#9fc3dd;text-decoration:none;font-size:13px;padding:4px 9px;border-radius:5px}
-nav.top a:hover{background:#1a2530}
-nav.top a.here{background:#3a2b4c;border:1px solid #55406b;color:#efe0ff}
-
+" + MelvoVia.Web.WebNav.Style + @"
 </style></head><body>
 " + MelvoVia.Web.WebNav.Html("safeharbor") + @"
 <header>
